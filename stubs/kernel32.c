@@ -246,10 +246,10 @@ typedef struct {
     uint32_t logo_length;
 } folder_settings;
 
-static const wchar class_info[] = { '.','S','h','e','l','l','C','l','a','s','s','I','n','f','o',0 };
-static const wchar icon_resource[] = { 'I','c','o','n','R','e','s','o','u','r','c','e',0 };
-static const wchar icon_file[] = { 'I','c','o','n','F','i','l','e',0 };
-static const wchar icon_index[] = { 'I','c','o','n','I','n','d','e','x',0 };
+static const wchar class_info[] = u".ShellClassInfo";
+static const wchar icon_resource[] = u"IconResource";
+static const wchar icon_file[] = u"IconFile";
+static const wchar icon_index[] = u"IconIndex";
 
 static void ini_path(const wchar *folder, wchar *out) {
     size_t n = 0;
@@ -260,7 +260,7 @@ static void ini_path(const wchar *folder, wchar *out) {
 
 /* Reads or writes the folder's icon (mask 0x10) in its desktop.ini: mode 1 reads, mode 2 writes. */
 int32_t SHGetSetFolderCustomSettings(folder_settings *settings, const wchar *folder, uint32_t mode) {
-    wchar file[4096], value[2048], number[16] = { 0 };
+    wchar file[4096], value[2048], number[16];
     char digits[16], path[8192];
     size_t n;
     if (!(settings->mask & 0x10) || wlen(folder) > 4000) return (int32_t)0x80070057;
@@ -276,14 +276,13 @@ int32_t SHGetSetFolderCustomSettings(folder_settings *settings, const wchar *fol
     }
     narrow(file, path, sizeof path);
     if (access(path, F_OK) != 0) return (int32_t)0x80070002;
-    uint32_t count = GetPrivateProfileStringW(class_info, icon_resource, NULL, value, 2048, file);
-    wchar *comma = NULL;
-    for (wchar *c = value; *c; c++) if (*c == ',') comma = c;
     digits[0] = 0;
-    if (count > 0) {
+    if (GetPrivateProfileStringW(class_info, icon_resource, NULL, value, 2048, file) > 0) {
+        wchar *comma = NULL;
+        for (wchar *c = value; *c; c++) if (*c == ',') comma = c;
         if (comma) { *comma = 0; narrow(comma + 1, digits, sizeof digits); }
     } else {
-        count = GetPrivateProfileStringW(class_info, icon_file, NULL, value, 2048, file);
+        GetPrivateProfileStringW(class_info, icon_file, NULL, value, 2048, file);
         GetPrivateProfileStringW(class_info, icon_index, NULL, number, 16, file);
         narrow(number, digits, sizeof digits);
     }
