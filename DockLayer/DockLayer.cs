@@ -114,47 +114,47 @@ internal static class DockLayer {
   static int Main(string[] args) {
     if(args.Length!=2) return 2;
     IntPtr window; uint process;
-    if(args.Length<2 || !long.TryParse(args[0],out long raw) ||
+    if(!long.TryParse(args[0],out long raw) ||
         !uint.TryParse(args[1],out process)) return 2;
     window=new IntPtr(raw);
     if(!Owned(window,process)) return 3;
     if (!SetProp(window,SurfaceMarker,new IntPtr(process))) return 4;
-    int physicalStyle=1;
-    int ncRenderingDisabled =
-      DwmSetWindowAttribute(window,3,ref physicalStyle,sizeof(int));
+    int enabled=1;
     int transitionsDisabled =
-      DwmSetWindowAttribute(window,12,ref physicalStyle,sizeof(int));
+      DwmSetWindowAttribute(window,3,ref enabled,sizeof(int));
+    int peekExcluded =
+      DwmSetWindowAttribute(window,12,ref enabled,sizeof(int));
     try {
       using(Process owner=Process.GetProcessById((int)process)) {
-        Thread keyboard=new Thread(delegate() {
+        Thread inputReader=new Thread(delegate() {
           do {} while(Console.ReadLine()!=null);
           stopping=true;
         }){ IsBackground=true };
-        keyboard.Start();
+        inputReader.Start();
         if(!Position(window,true)) return 4;
         bool correcting=false;
+        const uint foregroundEvent=0x03, objectShow=0x8002, objectReorder=0x8004;
         WinEventProc handler=delegate(IntPtr hook,uint kind,IntPtr changed,
             int objectId,int childId,uint thread,uint time) {
           if(correcting || stopping || !Owned(window,process) || !IsWindowVisible(window)) return;
-          if(kind==0x8004) {
+          if(kind==objectReorder) {
             if((objectId!=0 && objectId!=-4) || childId!=0) return;
             if(changed!=IntPtr.Zero && changed!=GetDesktopWindow()
                 && GetAncestor(changed,2)!=changed) return;
-          } else if (kind!=0x03 && (objectId!=0 || childId!=0 || changed==IntPtr.Zero
+          } else if (kind!=foregroundEvent && (objectId!=0 || childId!=0 || changed==IntPtr.Zero
               || GetAncestor(changed,2)!=changed)) return;
           correcting=true;
           try { Position(window,false); } finally { correcting=false; }
         };
         PeekMessage(out _,IntPtr.Zero,0,0,0);
-        const uint foregroundEvent=0x03, objectShow=0x8002, objectReorder=0x8004;
-        IntPtr predecessorHook=SetWinEventHook(foregroundEvent,foregroundEvent,
+        IntPtr foregroundHook=SetWinEventHook(foregroundEvent,foregroundEvent,
           IntPtr.Zero,handler,0,0,0);
         IntPtr positionHook=SetWinEventHook(objectShow,objectReorder,IntPtr.Zero,handler,
           0,0,0);
-        bool events=predecessorHook!=IntPtr.Zero && positionHook!=IntPtr.Zero;
+        bool events=foregroundHook!=IntPtr.Zero && positionHook!=IntPtr.Zero;
         if(!Position(window,false)) return 4;
         Console.WriteLine((events?"READY EVENTS":"READY POLL")+" DWM="
-          +ncRenderingDisabled+","+transitionsDisabled);
+          +transitionsDisabled+","+peekExcluded);
         Console.Out.Flush();
         Stopwatch clock=Stopwatch.StartNew();
         try {
@@ -170,7 +170,7 @@ internal static class DockLayer {
             MsgWaitForMultipleObjectsEx(0,IntPtr.Zero,(uint)(events?200:50),0x04FF,4);
           }
         } finally {
-          if(predecessorHook!=IntPtr.Zero) UnhookWinEvent(predecessorHook);
+          if(foregroundHook!=IntPtr.Zero) UnhookWinEvent(foregroundHook);
           if(positionHook!=IntPtr.Zero) UnhookWinEvent(positionHook);
           GC.KeepAlive(handler);
         }
