@@ -364,16 +364,16 @@ internal static class DesktopMapping {
     }
 
     private static void VerifyHidden(Func<int> probe, Action repair, Action<int> pause) {
-        var existing = 2;
+        var state = 2;
         for (var attempt = 0; attempt < 4; attempt++) {
             pause((attempt + 1) * 200);
-            existing = probe();
-            if (existing == 0) return;
-            if (existing == 1 && attempt < 3) repair();
+            state = probe();
+            if (state == 0) return;
+            if (state == 1 && attempt < 3) repair();
         }
-        if (existing == 1) throw new IOException("原项仍在桌面显示，映射未确认；请关闭映射恢复后重试");
+        if (state == 1) throw new IOException("原项仍在桌面显示，映射未确认；请关闭映射恢复后重试");
         throw new IOException("Windows 桌面状态暂不可读，请等待桌面加载完成后重试（" +
-            (string.IsNullOrEmpty(visibilityError) ? "probe-exit-" + existing : visibilityError) +
+            (string.IsNullOrEmpty(visibilityError) ? "probe-exit-" + state : visibilityError) +
             "）；未确认的项目将恢复显示");
     }
 
@@ -480,7 +480,7 @@ internal static class DesktopMapping {
         }
         if (failure != null) throw failure;
         foreach (var entry in entries.ToArray()) if (wanted.Contains(entry.path) && !OwnsEntry(entry)) RemoveEntry(entry);
-        var owned = wanted.Where(path => !entries.Any(entry => string.Equals(entry.path, path, StringComparison.OrdinalIgnoreCase))).ToArray();
+        var unmapped = wanted.Where(path => !entries.Any(entry => string.Equals(entry.path, path, StringComparison.OrdinalIgnoreCase))).ToArray();
         var positions = new Dictionary<string, Position>(StringComparer.OrdinalIgnoreCase);
         if (wanted.Count > 0) {
             foreach (var path in wanted) {
@@ -490,7 +490,7 @@ internal static class DesktopMapping {
                     (File.GetAttributes(path) & (FileAttributes.Hidden | FileAttributes.System | FileAttributes.Offline)) != 0)
                     throw new IOException("不能映射已隐藏、系统或离线项目");
             }
-            positions = CapturePositions(owned);
+            positions = CapturePositions(unmapped);
             EnsureVisibility();
         }
         foreach (var path in wanted) {
